@@ -1,0 +1,21 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CyneTix.Core.Send;
+
+/// <summary>Why a send attempt ended the way it did.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<SendFailureKind>))]
+public enum SendFailureKind
+{
+    /// <summary>
+    /// None is 0, so default(SendFailureKind) means no failure.
+    /// </summary>
+    None,
+    NotConfigured,
+    NoNetwork,
+    AuthRejected,
+    GraphRejected,
+    TooLarge,
+    Timeout,
+    Unexpected,
+}
