@@ -44,10 +44,10 @@ public static class CaptureFix
             // adapts to the paging file present.
             steps.Add(new CaptureFixStep(
                 ValueName: "CrashDumpEnabled",
-                Value: AutomaticMemoryDump,
-                WhatItIs: "not saving crash details",
-                WhatItBecomes: "saving them the way Windows normally does",
-                PlainEnglish: "Right now Windows throws away the details of every crash. This turns that back on."));
+                ProposedValue: AutomaticMemoryDump,
+                Current: "not saving crash details",
+                Proposed: "saving them the way Windows normally does",
+                Why: "Right now Windows throws away the details of every crash. This turns that back on."));
         }
 
         // Only a count between 1 and 9 is raised; a missing, zero or already-high count is left
@@ -56,10 +56,10 @@ public static class CaptureFix
         {
             steps.Add(new CaptureFixStep(
                 ValueName: "MinidumpsCount",
-                Value: MinidumpsToKeep,
-                WhatItIs: $"keeping the last {kept}",
-                WhatItBecomes: $"keeping the last {MinidumpsToKeep}",
-                PlainEnglish: $"This PC keeps only {kept} crash files before writing over the oldest, " +
+                ProposedValue: MinidumpsToKeep,
+                Current: $"keeping the last {kept}",
+                Proposed: $"keeping the last {MinidumpsToKeep}",
+                Why: $"This PC keeps only {kept} crash files before writing over the oldest, " +
                               "so a run of crashes can lose its own history."));
         }
 

@@ -84,7 +84,7 @@ public sealed record CrashDumpSettings(
 
             foreach (var entry in PagingFiles)
             {
-                var parts = entry.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var parts = entry.Split(' ').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
                 // An entry needs path, minimum and maximum; for "C:\pagefile.sys 1024 4096" the
                 // last part gives 4096.
                 if (parts.Length < 3)

@@ -16,5 +16,5 @@ public sealed record Finding(
     int IncidentsExplained)
 {
     /// <summary>Whether this finding names a cause rather than context or a gap in the evidence.</summary>
-    public bool IsCause => Category is not (FindingCategory.Context or FindingCategory.EvidenceGap);
+    public bool IsCause => Category is not (FindingCategory.Info or FindingCategory.Setup);
 }

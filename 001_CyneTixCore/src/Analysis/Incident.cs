@@ -38,7 +38,7 @@ public sealed record Incident(
     public AttributionConfidence Confidence => Dump?.Attribution.Confidence ?? AttributionConfidence.None;
 
     /// <summary>Whether this crashed rather than being a clean stop.</summary>
-    public bool IsUnexpected => Kind is not (IncidentKind.CleanShutdown or IncidentKind.PlannedRestart);
+    public bool IsUnexpected => Kind is not IncidentKind.PlannedRestart;
 }
 
 /// <summary>The raw evidence, before it is strung into incidents.</summary>

@@ -103,11 +103,11 @@ public static class Rules
         return new Finding(
             Id: "same_driver_repeated",
             Confidence: Confidence.Strong,
-            Category: graphics ? FindingCategory.Graphics : FindingCategory.Driver,
+            Category: graphics ? FindingCategory.GraphicsDriver : FindingCategory.DeviceDriver,
             ClientSentence: graphics
                 ? "They all point to the graphics driver."
                 : "They all point to one device driver.",
-            TroubleshooterAction: $"{repeated.Key} attributed High on {Count(repeated.Count(), "crash")}. Update or roll back this driver.",
+            TechSentence: $"{repeated.Key} attributed High on {Count(repeated.Count(), "crash")}. Update or roll back this driver.",
             Evidence: group.SelectMany(i => i.Evidence).Take(12).ToList(),
             IncidentsExplained: repeated.Count());
     }
@@ -129,9 +129,9 @@ public static class Rules
         return new Finding(
             Id: "single_driver_once",
             Confidence: Confidence.Likely,
-            Category: graphics ? FindingCategory.Graphics : FindingCategory.Driver,
+            Category: graphics ? FindingCategory.GraphicsDriver : FindingCategory.DeviceDriver,
             ClientSentence: graphics ? "It points to the graphics driver." : "It points to a device driver.",
-            TroubleshooterAction: $"{incident.Driver!.Name} attributed High on the {incident.BugCheckCodeHex} crash.",
+            TechSentence: $"{incident.Driver!.Name} attributed High on the {incident.BugCheckCodeHex} crash.",
             Evidence: incident.Evidence,
             IncidentsExplained: 1);
     }
@@ -161,11 +161,11 @@ public static class Rules
         return new Finding(
             Id: "graphics_trouble",
             Confidence: graphics.Count >= 2 ? Confidence.Strong : Confidence.Likely,
-            Category: FindingCategory.Graphics,
+            Category: FindingCategory.GraphicsDriver,
             ClientSentence: graphics.Count >= 2
                 ? "The display stopped responding more than once, which points to the graphics driver."
                 : "The display stopped responding, which points to the graphics driver.",
-            TroubleshooterAction: $"{Count(graphics.Count, "crash")} with a graphics stop code ({string.Join(", ", codes)}). Update the display driver from the vendor, not Windows Update; check GPU temperature and power.",
+            TechSentence: $"{Count(graphics.Count, "crash")} with a graphics stop code ({string.Join(", ", codes)}). Update the display driver from the vendor, not Windows Update; check GPU temperature and power.",
             Evidence: graphics.SelectMany(i => i.Evidence).Take(12).ToList(),
             IncidentsExplained: graphics.Count);
     }
@@ -203,7 +203,7 @@ public static class Rules
             Confidence: Confidence.Likely,
             Category: FindingCategory.Hardware,
             ClientSentence: "The errors are all different, which usually means the memory or another part is faulty.",
-            TroubleshooterAction: $"{distinct} distinct stop codes across {Count(crashes.Count, "crash")} with no common driver. Run a memory test, then check storage and power.",
+            TechSentence: $"{distinct} distinct stop codes across {Count(crashes.Count, "crash")} with no common driver. Run a memory test, then check storage and power.",
             Evidence: crashes.Select(i => $"{i.WhenUtc:u}  {i.BugCheckCodeHex}").Take(12).ToList(),
             IncidentsExplained: crashes.Count);
     }
@@ -230,9 +230,9 @@ public static class Rules
         return new Finding(
             Id: "update_restarts",
             Confidence: onlyThing ? Confidence.Strong : Confidence.Likely,
-            Category: FindingCategory.PlannedRestart,
+            Category: FindingCategory.WindowsUpdate,
             ClientSentence: $"{Count(updates.Count, "restart")} came from Windows Update, not from a fault.",
-            TroubleshooterAction: $"{updates.Count} User32 1074 restarts by Windows Update. "
+            TechSentence: $"{updates.Count} User32 1074 restarts by Windows Update. "
                 + "Check active hours and the restart policy if the timing is disruptive.",
             Evidence: updates.Select(i => $"{i.WhenUtc:u}  {i.Restart?.Process}").Take(12).ToList(),
             IncidentsExplained: updates.Count);
@@ -249,10 +249,10 @@ public static class Rules
 
         return new Finding(
             Id: "power_loss_or_freeze",
-            Confidence: Confidence.Weak,
+            Confidence: Confidence.Possible,
             Category: FindingCategory.Power,
             ClientSentence: $"{Count(lost.Count, "time")} the PC stopped without recording anything, which usually means it lost power or froze completely.",
-            TroubleshooterAction: $"{lost.Count} Kernel-Power 41 with no bugcheck and no dump. "
+            TechSentence: $"{lost.Count} Kernel-Power 41 with no bugcheck and no dump. "
                 + "Check the power supply, the outlet or power strip, the battery if it's a laptop, cooling, and whether dumps are being written at all. Windows cannot tell these apart.",
             Evidence: lost.Select(i => $"{i.WhenUtc:u}  no stop code recorded").Take(12).ToList(),
             IncidentsExplained: lost.Count);
@@ -271,7 +271,7 @@ public static class Rules
             Confidence: Confidence.Strong,
             Category: FindingCategory.Power,
             ClientSentence: $"{Count(held.Count, "time")} someone held the power button to turn it off. That's not a fault by itself, but it's often how a frozen PC gets restarted.",
-            TroubleshooterAction: $"{held.Count} Kernel-Power 41 with the power-button field set. "
+            TechSentence: $"{held.Count} Kernel-Power 41 with the power-button field set. "
                 + "Ask what the PC was doing first: this usually means it had already hung.",
             Evidence: held.Select(i => $"{i.WhenUtc:u}  power button held").Take(12).ToList(),
             IncidentsExplained: held.Count);
@@ -290,7 +290,7 @@ public static class Rules
             Confidence: Confidence.Strong,
             Category: FindingCategory.Setup,
             ClientSentence: "Windows isn't set to save crash details on this PC, so there's less to go on. ZalteNix can turn that on.",
-            TroubleshooterAction: "CrashDumpEnabled is 0. Set it to 7 (automatic) under Startup and Recovery, then reboot — it's read at boot.",
+            TechSentence: "CrashDumpEnabled is 0. Set it to 7 (automatic) under Startup and Recovery, then reboot — it's read at boot.",
             Evidence: new[] { @"HKLM\SYSTEM\CurrentControlSet\Control\CrashControl\CrashDumpEnabled = 0" },
             IncidentsExplained: 0);
     }
@@ -331,7 +331,7 @@ public static class Rules
             return null;
         }
 
-        var fix = CaptureFix.For(settings, anyWriteFailed: actionable.Count > 0);
+        var fix = CaptureFix.For(settings, windowsReportedFailedWrites: actionable.Count > 0);
         var action = ClientWordsForFailingDumps(crashes.Count, blueScreensWithDump, actionable.Count > 0
             ? actionable.Max(f => f.LoggedAtUtc)
             : null, fix.HasSteps);
@@ -396,7 +396,7 @@ public static class Rules
             Confidence: actionable.Count > 0 || noRoom ? Confidence.Strong : Confidence.Likely,
             Category: FindingCategory.Setup,
             ClientSentence: action,
-            TroubleshooterAction: $"Dumps are on ({settings.Describe()}) but aren't landing: "
+            TechSentence: $"Dumps are on ({settings.Describe()}) but aren't landing: "
                 + string.Join("; ", evidence)
                 + ". Fix capture before chasing the cause — the next crash is the one that will have evidence.",
             Evidence: detail,
@@ -458,7 +458,7 @@ public static class Rules
             Confidence: Confidence.Strong,
             Category: FindingCategory.Setup,
             ClientSentence: "A Windows testing mode is switched on that deliberately causes crashes. ZalteNix should check whether it's still needed.",
-            TroubleshooterAction: "Driver Verifier is enabled (VerifyDrivers is set). It bugchecks on purpose, typically 0xC4. Run `verifier /reset` and reboot unless it was enabled deliberately.",
+            TechSentence: "Driver Verifier is enabled (VerifyDrivers is set). It bugchecks on purpose, typically 0xC4. Run `verifier /reset` and reboot unless it was enabled deliberately.",
             Evidence: new[] { @"Session Manager\Memory Management\VerifyDrivers is set" },
             IncidentsExplained: 0);
     }
@@ -485,7 +485,7 @@ public static class Rules
             Confidence: Confidence.Strong,
             Category: FindingCategory.Info,
             ClientSentence: $"Windows only kept records back to {oldest:d MMMM yyyy}, so anything before that can't be checked.",
-            TroubleshooterAction: $"The System log's oldest entry is {oldest:u}, inside the {context.LookbackDays}-day window. "
+            TechSentence: $"The System log's oldest entry is {oldest:u}, inside the {context.LookbackDays}-day window. "
                 + "Increase the log size if this PC needs a longer history.",
             Evidence: new[] { $"Oldest System log event: {oldest:u}" },
             IncidentsExplained: 0);

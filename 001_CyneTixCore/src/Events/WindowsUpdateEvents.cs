@@ -83,26 +83,26 @@ public static partial class WindowsUpdateEvents
     /// The word boundaries keep KB numbers that are part of a longer token out. Six to eight digits
     /// are accepted.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"\bKB\d{6,8}\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex KbNumber();
+    private static readonly System.Text.RegularExpressions.Regex KbNumberPattern = new(@"\bKB\d{6,8}\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static System.Text.RegularExpressions.Regex KbNumber() => KbNumberPattern;
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[0-9A-Z]{12}-\S")]
-    private static partial System.Text.RegularExpressions.Regex StoreTitle();
+    private static readonly System.Text.RegularExpressions.Regex StoreTitlePattern = new(@"^[0-9A-Z]{12}-\S");
+    private static System.Text.RegularExpressions.Regex StoreTitle() => StoreTitlePattern;
 
     /// <summary>
     /// The date part is anchored to the start of the title. The other alternatives may appear
     /// anywhere in it.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(
+    private static readonly System.Text.RegularExpressions.Regex QualityTitlePattern = new(
         @"^\d{4}-\d{2} .*\bUpdate\b|Cumulative Update|Servicing Stack Update|\.NET Framework|Feature update to Windows|Security Update for Windows",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex QualityTitle();
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static System.Text.RegularExpressions.Regex QualityTitle() => QualityTitlePattern;
 
     // Two distinct shapes: "<host> - <Category> - <version>" and a title that simply
     // names Driver, or Firmware, with "Update". A title with dash-separated segments but
     // no dotted version is kept out by the version anchor.
-    [System.Text.RegularExpressions.GeneratedRegex(
+    private static readonly System.Text.RegularExpressions.Regex DriverTitlePattern = new(
         @"^[^-]+ - [A-Za-z][^-]* - \d+(\.\d+)+\s*$|\b(Driver|Firmware)\b.*\bUpdate\b",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex DriverTitle();
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static System.Text.RegularExpressions.Regex DriverTitle() => DriverTitlePattern;
 }

@@ -137,8 +137,8 @@ table.grid td { padding: 5px 8px; border-bottom: 1px solid #EEF1F4; vertical-ali
         html.Append("<h2>What we could read</h2><table class=\"grid\"><tr><th>Source</th><th>Result</th><th>Note</th></tr>");
         foreach (var s in report.Sources)
         {
-            // Any state other than Read or Partial is shown as a failure ("bad").
-            var cls = s.State == SourceState.Read ? "ok" : s.State == SourceState.Partial ? "warn" : "bad";
+            // Any state other than Collected or Partial is shown as a failure ("bad").
+            var cls = s.State == SourceState.Collected ? "ok" : s.State == SourceState.Partial ? "warn" : "bad";
             html.Append($"<tr><td>{Escape(s.Id)}</td><td class=\"{cls}\">{Escape(s.State.ToString())}</td><td>{Escape(s.Reason ?? "")}</td></tr>");
         }
         html.Append("</table>");

@@ -1,4 +1,3 @@
-using CyneTix.Core.Model;
 using CyneTix.Core.Sources;
 
 namespace CyneTix.Core.Report;

@@ -1,6 +1,7 @@
 using CyneTix.Core.Analysis;
 using CyneTix.Core.Dumps;
 using CyneTix.Core.Events;
+using CyneTix.Core.Sources;
 
 namespace CyneTix.Core.Report;
 
@@ -31,7 +32,7 @@ public sealed record StabilityReport(
     /// Matches the reason text exactly, so a source that failed for any other reason never suggests
     /// elevation.
     /// </summary>
-    public bool ElevationWouldHelp => Sources.Any(s => s.State != SourceState.Read && s.Reason == "Needs admin rights.");
+    public bool ElevationWouldHelp => Sources.Any(s => s.State != SourceState.Collected && s.Reason == "Needs admin rights.");
     public bool HasCrashFiles => Incidents.Any(i => i.Dump is not null);
 
     /// <summary>The subject of the tech email: one line, easy to triage from a mailbox.</summary>

@@ -18,4 +18,6 @@ public enum SendFailureKind
     TooLarge,
     Timeout,
     Unexpected,
+    /// <summary>The service was reached but answered with a server error.</summary>
+    Transport,
 }

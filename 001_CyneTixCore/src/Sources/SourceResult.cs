@@ -1,18 +1,6 @@
 namespace CyneTix.Core.Sources;
 
 /// <summary>
-/// Collected — the normal case, we gathered what this source knows.
-/// Partial  — it worked, but something got left out; say what.
-/// Unavailable — couldn't be read; never a crash, just say why.
-/// </summary>
-public enum SourceState
-{
-    Collected,
-    Partial,
-    Unavailable
-}
-
-/// <summary>
 /// What every diagnostic source returns to the assessment. Instead of throwing and
 /// hoping someone catches it, a source always answers <b>Unavailable</b> with a
 /// <b>Reason</b> a non-technical person can read — and the assessment carries on.
