@@ -22,10 +22,10 @@ internal sealed partial class MainForm : Form
         Font = Theme.BodyFont;
         BackColor = Theme.Background;
         StartPosition = FormStartPosition.CenterScreen;
-        // Sizes are given at 96 DPI and scaled to the current display, so the window keeps the
-        // same proportions on high-DPI screens.
-        Size = LogicalToDeviceUnits(new Size(900, 800));
-        MinimumSize = LogicalToDeviceUnits(new Size(760, 600));
+        // Sizes are given at 96 DPI; AutoScaleMode.Dpi scales them to the current display, so the
+        // window keeps the same proportions on high-DPI screens.
+        Size = new Size(900, 800);
+        MinimumSize = new Size(760, 600);
 
         // The same icon Windows shows for the app.
         string? processPath = Environment.ProcessPath;
@@ -76,9 +76,9 @@ internal sealed partial class MainForm : Form
         ShowConsent();
     }
 
-    private async Task RunReadAsync(CrashRecord request)
+    private async Task RunReadAsync(ConsentPanel request)
     {
-        var panel = new SummaryPanel();
+        var panel = new ProgressPanel();
         ShowScreen(panel);
         var progress = new Progress<SourceEntry>(panel.ShowProgress);
 
@@ -86,7 +86,7 @@ internal sealed partial class MainForm : Form
         // original options stay unchanged for later runs.
         LaunchOptions launchWithPickedWindow = m_launch with { LookbackDays = request.GetLookbackDays() };
 
-        var note = new ClientNote(request.GetContactName(), request.GetContactPhone());
+        var note = new ClientNote(request.GetContactName(), request.GetWhatHappened());
 
         try
         {

@@ -53,7 +53,7 @@ internal sealed partial class MailSender
         try
         {
             using var tokenResponse = await Http.PostAsync(
-                GraphMail.TokenEndpoint(settings.TenantId),
+                SendConfig.Route(GraphMail.TokenEndpoint(settings.TenantId)),
                 new FormUrlEncodedContent(GraphMail.TokenForm(settings)),
                 cancellationToken);
             var tokenBody = await tokenResponse.Content.ReadAsStringAsync(cancellationToken);
@@ -65,7 +65,7 @@ internal sealed partial class MailSender
             var accessToken = GraphMail.ReadAccessToken(tokenBody);
             if (accessToken == null)
             {
-                return SendOutcome.Fail(SendFailureKind.UnexpectedTokenResponse, Bootstrap.Text(1940379908));
+                return SendOutcome.Fail(SendFailureKind.Unexpected, Bootstrap.Text(1940379908));
             }
 
             // No fixed attempt limit here: the loop only ends when RetryDelay returns null for a
@@ -74,7 +74,7 @@ internal sealed partial class MailSender
             {
                 // A fresh request is built on each pass because an HttpRequestMessage cannot be
                 // sent twice.
-                using var request = new HttpRequestMessage(HttpMethod.Post, GraphMail.SendMailEndpoint(settings.SenderMailbox))
+                using var request = new HttpRequestMessage(HttpMethod.Post, SendConfig.Route(GraphMail.SendMailEndpoint(settings.SenderMailbox)))
                 {
                     Content = new StringContent(json, Encoding.UTF8, Bootstrap.Text(1940379945)),
                 };
@@ -103,7 +103,7 @@ internal sealed partial class MailSender
         }
         catch (HttpRequestException ex)
         {
-            return SendOutcome.Fail(SendFailureKind.NetworkError, ex.Message);
+            return SendOutcome.Fail(SendFailureKind.NoNetwork, ex.Message);
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {

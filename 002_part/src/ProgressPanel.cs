@@ -1,7 +1,17 @@
 using System.Windows.Forms;
+using CyneTix.Core.Sources;
 
 internal sealed class ProgressPanel : UserControl
 {
+    // One line per source, added as each read completes.
+    private readonly FlowLayoutPanel m_sources = new()
+    {
+        FlowDirection = FlowDirection.TopDown,
+        WrapContents = false,
+        AutoSize = true,
+        Margin = new Padding(0, 14, 0, 0),
+    };
+
     public ProgressPanel()
     {
         Dock = DockStyle.Fill;
@@ -23,11 +33,24 @@ internal sealed class ProgressPanel : UserControl
         column.Controls.Add(new ProgressBar
         {
             Style = ProgressBarStyle.Marquee,
-            Width = LogicalToDeviceUnits(360),
-            Height = LogicalToDeviceUnits(6),
+            Width = 360,
+            Height = 6,
             Margin = new Padding(0, 14, 0, 0),
         });
+        column.Controls.Add(m_sources);
 
         Controls.Add(column);
+    }
+
+    /// <summary>Lists a source that has just been read: what it looks for, or why it couldn't be read.</summary>
+    public void ShowProgress(SourceEntry entry)
+    {
+        var read = entry.State == SourceState.Collected;
+        m_sources.Controls.Add(Theme.Label(
+            this,
+            $"{entry.Name}: {(read ? entry.Description : entry.Detail)}",
+            640,
+            Theme.CaptionFont,
+            read ? Theme.SuccessGreen : Theme.ErrorRed));
     }
 }

@@ -37,7 +37,7 @@ internal sealed partial class ReportView : UserControl
             AutoSize = true,
             BackColor = Theme.Background,
         };
-        stack.Controls.Add(Theme.WrappedLabel(this, report.Headline, 640, Theme.SectionFont, Theme.BrandBlue));
+        stack.Controls.Add(Theme.Label(this, report.Headline, 640, Theme.SectionFont, Theme.BrandBlue));
         // Thin 1-pixel-wide panels act only as vertical spacers between sections.
         stack.Controls.Add(new Panel { Height = 8, Width = 1 });
 
@@ -54,10 +54,10 @@ internal sealed partial class ReportView : UserControl
         if (minorFindings.Count > 0)
         {
             stack.Controls.Add(new Panel { Height = 6, Width = 1 });
-            stack.Controls.Add(Theme.TextLabel(Bootstrap.Text(1940375627), Theme.EmphasisFont, null));
+            stack.Controls.Add(Theme.Label(Bootstrap.Text(1940375627), Theme.EmphasisFont, null));
             foreach (var finding in minorFindings)
             {
-                stack.Controls.Add(Theme.WrappedLabel(this, finding.ClientSentence, 640, Theme.BodyFont, Theme.MutedText));
+                stack.Controls.Add(Theme.Label(this, finding.ClientSentence, 640, Theme.BodyFont, Theme.MutedText));
             }
         }
 
@@ -66,14 +66,14 @@ internal sealed partial class ReportView : UserControl
         if (!report.Run.Elevated && report.ElevationWouldHelp)
         {
             stack.Controls.Add(new Panel { Height = 10, Width = 1 });
-            stack.Controls.Add(Theme.WrappedLabel(this, Bootstrap.Text(1940375650), 640, Theme.BodyFont, Theme.WarningAmber));
+            stack.Controls.Add(Theme.Label(this, Bootstrap.Text(1940375650), 640, Theme.BodyFont, Theme.WarningAmber));
             var elevateButton = Theme.Button(Bootstrap.Text(1940375763));
             elevateButton.Click += OnElevateClick;
             stack.Controls.Add(elevateButton);
         }
 
         stack.Controls.Add(new Panel { Height = 12, Width = 1 });
-        stack.Controls.Add(Theme.TextLabel(Bootstrap.Text(1940375801), Theme.EmphasisFont, null));
+        stack.Controls.Add(Theme.Label(Bootstrap.Text(1940375801), Theme.EmphasisFont, null));
         stack.Controls.Add(BuildDetails(report));
         stack.Controls.Add(new Panel { Height = 14, Width = 1 });
 
@@ -93,11 +93,11 @@ internal sealed partial class ReportView : UserControl
 
         if (report.HasCrashFiles)
         {
-            stack.Controls.Add(Theme.TextLabel(Bootstrap.Text(1940375897), Theme.CaptionFont, Theme.MutedText));
+            stack.Controls.Add(Theme.Label(Bootstrap.Text(1940375897), Theme.CaptionFont, Theme.MutedText));
         }
         else if (report.BlueScreenCount > 0)
         {
-            stack.Controls.Add(Theme.WrappedLabel(
+            stack.Controls.Add(Theme.Label(
                 this,
                 report.Run.Elevated ? Bootstrap.Text(1940375054) : Bootstrap.Text(1940375998),
                 640,
@@ -110,7 +110,7 @@ internal sealed partial class ReportView : UserControl
         if (fixPlan.HasSteps)
         {
             stack.Controls.Add(new Panel { Height = 10, Width = 1 });
-            stack.Controls.Add(Theme.WrappedLabel(
+            stack.Controls.Add(Theme.Label(
                 this,
                 fixPlan.IncompleteWithoutATech ? Bootstrap.Text(1940375198) : Bootstrap.Text(1940375099),
                 640,
