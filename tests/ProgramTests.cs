@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using CyneTix.Core.Analysis;
@@ -159,6 +161,35 @@ public class ProgramTests
         Call(view, "OnSaveClick", view, EventArgs.Empty);
 
         Assert.Equal(HtmlReport.Render(report), File.ReadAllText(target));
+    }
+
+    [Fact]
+    public void Crash_files_go_with_the_report_only_when_ticked_and_when_they_fit()
+    {
+        var report = SampleReport.Build();
+        var file = Path.Combine(TestData.NewFolder(), "112026-01.dmp");
+        File.WriteAllBytes(file, new byte[1000]);
+        var incident = report.Incidents[0];
+        report = report with { Incidents = [incident with { Dump = incident.Dump! with { Path = file } }] };
+
+        JsonNode Sent(bool ticked, out IReadOnlyList<MailAttachment> attachments)
+        {
+            attachments = MainForm.ReportAttachments(report, ticked, "Subject", "<p>Body</p>");
+            Assert.Equal(["stability-report.json", "stability-report.html"], attachments.Take(2).Select(a => a.FileName));
+            Assert.Equal(HtmlReport.Render(report), Encoding.UTF8.GetString(attachments[1].Content));
+            return JsonNode.Parse(Encoding.UTF8.GetString(attachments[0].Content))!["crash_files_sent"]!;
+        }
+
+        var ticked = Sent(true, out var attachments);
+        Assert.Equal("112026-01.dmp", attachments[2].FileName);
+        Assert.Equal(("112026-01.dmp", 0), ((string)ticked["included"]![0]!, ticked["left_out"]!.AsArray().Count));
+
+        var unticked = Sent(false, out attachments);
+        Assert.Equal((2, false, "112026-01.dmp"), (attachments.Count, (bool)unticked["box_ticked"]!, (string)unticked["left_out"]![0]!));
+
+        File.WriteAllBytes(file, new byte[GraphMail.MaxRequestBytes]);
+        var tooLarge = Sent(true, out attachments);
+        Assert.Equal((2, "112026-01.dmp"), (attachments.Count, (string)tooLarge["left_out"]![0]!));
     }
 
     private static async Task<SendOutcome> Send(string configFile, string baseAddress, bool configured, Task? server = null)

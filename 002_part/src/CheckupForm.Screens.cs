@@ -13,13 +13,8 @@ internal sealed partial class MainForm
     /// <summary>Puts one screen in the content area, in place of the one before.</summary>
     private void ShowScreen(Control screen)
     {
-        var previous = m_content.Controls.Cast<Control>().ToList();
         m_content.Controls.Clear();
         m_content.Controls.Add(screen);
-        foreach (var control in previous)
-        {
-            control.Dispose();
-        }
     }
 
     private void ShowConsent() =>
