@@ -20,12 +20,7 @@ internal sealed partial class MailSender
     /// </summary>
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
-    private static readonly SendSettings Settings = new SendSettings(
-        SendConfig.TenantId(),
-        SendConfig.ClientId(),
-        SendConfig.ClientSecret(),
-        SendConfig.SenderMailbox(),
-        SendConfig.Recipient());
+    private static readonly SendSettings Settings = LoadSettings();
 
     public static async Task<SendOutcome> SendAsync(
         string subject,
