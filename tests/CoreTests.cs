@@ -56,6 +56,12 @@ public class CoreTests
         var headline = Rules.Headline(context, findings);
         Assert.StartsWith("We found 4 unexpected shutdowns since", headline);
         Assert.Contains("someone held the power button", headline);
+
+        // A codeless stop takes the code of the crash file matched to it by time.
+        var header = new DumpHeader(0xD1, [1, 2, 3, 4], DumpKind.Triage, DumpArchitecture.X64, Now.AddDays(-6).AddHours(-1), 19045, 8);
+        var dump = new ParsedDump("1.dmp", 1, Now, header, TriageDump.Empty(), new DriverAttribution(null, AttributionConfidence.None, []));
+        var matched = Assert.Single(IncidentBuilder.Build(new CrashEvidence([KernelPower41.Map(events[3])!], [], [], [dump])));
+        Assert.Equal((IncidentKind.BlueScreen, (uint?)0xD1, dump), (matched.Kind, matched.BugCheckCode, matched.Dump));
     }
 
     [Fact]
@@ -84,8 +90,12 @@ public class CoreTests
         var tdr = Rules.Run(new AnalysisContext([Crash(1, 0x116, null, AttributionConfidence.None), Crash(2, 0x116, null, AttributionConfidence.None)], DumpsOn, null, 30, Now));
         Assert.Equal(("graphics_trouble", FindingCategory.GraphicsDriver, Confidence.Strong), (tdr[0].Id, tdr[0].Category, tdr[0].Confidence));
 
-        var nvidia = Rules.Run(new AnalysisContext([Crash(1, 0x50, "nvlddmkm.sys", AttributionConfidence.High), Crash(2, 0x50, "nvlddmkm.sys", AttributionConfidence.High)], DumpsOn, null, 30, Now));
-        Assert.Equal(("same_driver_repeated", FindingCategory.GraphicsDriver), (nvidia[0].Id, nvidia[0].Category));
+        var nvidia = Rules.Run(new AnalysisContext([Crash(1, 0x50, "nvlddmkm.sys", AttributionConfidence.High), Crash(2, 0x50, "nvlddmkm.sys", AttributionConfidence.High), Crash(3, 0x50, "acme.sys", AttributionConfidence.High)], DumpsOn, null, 30, Now));
+        Assert.Equal(("same_driver_repeated", FindingCategory.GraphicsDriver, "2 of them point to the graphics driver."), (nvidia[0].Id, nvidia[0].Category, nvidia[0].ClientSentence));
+
+        // Two drivers named once each: no driver finding, so the graphics stop code still counts.
+        var twoDrivers = Rules.Run(new AnalysisContext([Crash(1, 0x116, "nvlddmkm.sys", AttributionConfidence.High), Crash(2, 0x50, "acme.sys", AttributionConfidence.High)], DumpsOn, null, 30, Now));
+        Assert.Contains(twoDrivers, f => f.Id == "graphics_trouble");
 
         var medium = Rules.Run(new AnalysisContext([Crash(1, 0x50, "acme.sys", AttributionConfidence.Medium), Crash(2, 0x50, "acme.sys", AttributionConfidence.Medium)], DumpsOn, null, 30, Now));
         Assert.DoesNotContain(medium, f => f.Category is FindingCategory.DeviceDriver or FindingCategory.GraphicsDriver);

@@ -79,7 +79,7 @@ public class ProgramTests
         Assert.Equal(("acme.sys", AttributionConfidence.High), (report.Incidents[0].Driver!.Name, report.Incidents[0].Confidence));
         Assert.Equal(["single_driver_once", "power_loss_or_freeze"], report.Findings.Select(f => f.Id));
         Assert.StartsWith("We found 3 unexpected shutdowns since", report.Headline);
-        Assert.EndsWith("It points to a device driver. ZalteNix can take it from here.", report.Headline);
+        Assert.EndsWith("One of them points to a device driver. ZalteNix can take it from here.", report.Headline);
         Assert.Equal((7, "Windows 11 Pro", note), (report.DumpSettings.CrashDumpEnabled, report.Machine.WindowsEdition, report.Client));
         Assert.Equal(now.AddDays(-40), report.OldestEventUtc!.Value, TimeSpan.FromSeconds(1));
 

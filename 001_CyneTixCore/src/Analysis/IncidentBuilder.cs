@@ -108,9 +108,12 @@ public static class IncidentBuilder
 
     private static Incident Compose(UnexpectedStop stop, BugCheckReport? report, ParsedDump? dump, uint? code, IReadOnlyList<ulong> parameters)
     {
-        // Any stop code, from the 41 or the report, makes this a blue screen, whatever kind the 41
-        // gave. Only codeless stops fall back to the stop kind, and an unknown kind is treated as
-        // power loss or a hard freeze.
+        // A codeless stop matched to a crash file by time takes the file's code and parameters.
+        if (code is null && dump is not null) (code, parameters) = (dump.Header.BugCheckCode, dump.Header.BugCheckParameters);
+
+        // Any stop code, from the 41, the report or the crash file, makes this a blue screen,
+        // whatever kind the 41 gave. Only codeless stops fall back to the stop kind, and an unknown
+        // kind is treated as power loss or a hard freeze.
         var kind = code is not null
             ? IncidentKind.BlueScreen
             : stop.Kind switch

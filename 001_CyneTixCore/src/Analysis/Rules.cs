@@ -100,13 +100,15 @@ public static class Rules
         // graphics driver, turns the finding into a Graphics one.
         var graphics = IsGraphics(context, repeated);
         var group = repeated;
+        // "They all" only when the group is every unexpected shutdown.
+        var who = repeated.Count() == context.Unexpected.Count ? "They all" : $"{repeated.Count()} of them";
         return new Finding(
             Id: "same_driver_repeated",
             Confidence: Confidence.Strong,
             Category: graphics ? FindingCategory.GraphicsDriver : FindingCategory.DeviceDriver,
             ClientSentence: graphics
-                ? "They all point to the graphics driver."
-                : "They all point to one device driver.",
+                ? $"{who} point to the graphics driver."
+                : $"{who} point to one device driver.",
             TechSentence: $"{repeated.Key} attributed High on {Count(repeated.Count(), "crash")}. Update or roll back this driver.",
             Evidence: group.SelectMany(i => i.Evidence).Take(12).ToList(),
             IncidentsExplained: repeated.Count());
@@ -126,11 +128,12 @@ public static class Rules
 
         var incident = once[0];
         var graphics = IsGraphics(context, new[] { incident });
+        var who = context.Unexpected.Count == 1 ? "It" : "One of them";
         return new Finding(
             Id: "single_driver_once",
             Confidence: Confidence.Likely,
             Category: graphics ? FindingCategory.GraphicsDriver : FindingCategory.DeviceDriver,
-            ClientSentence: graphics ? "It points to the graphics driver." : "It points to a device driver.",
+            ClientSentence: graphics ? $"{who} points to the graphics driver." : $"{who} points to a device driver.",
             TechSentence: $"{incident.Driver!.Name} attributed High on the {incident.BugCheckCodeHex} crash.",
             Evidence: incident.Evidence,
             IncidentsExplained: 1);
@@ -147,10 +150,9 @@ public static class Rules
             return null;
         }
 
-        // If the dump already named a graphics driver, that finding is the
-        // stronger one and says the same thing more precisely.
-        var alreadyNamed = context.BlueScreens.Any(i =>
-            i.Confidence == AttributionConfidence.High && IsGraphics(context, new[] { i }));
+        // If a driver finding already names the graphics driver, that finding is
+        // the stronger one and says the same thing more precisely.
+        var alreadyNamed = (SameDriverRepeated(context) ?? SingleDriverOnce(context))?.Category == FindingCategory.GraphicsDriver;
         if (alreadyNamed)
         {
             return null;

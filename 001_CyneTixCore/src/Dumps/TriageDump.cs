@@ -89,7 +89,7 @@ public static class TriageDumpParser
         if (!header.HasTriageBlock)
         {
             return TriageDump.Empty(
-                $"This is a {Describe(header.Kind)} dump, which doesn't carry its own driver list. "
+                $"This is {Describe(header.Kind)} dump, which doesn't carry its own driver list. "
                 + "Only the stop code and its parameters could be read."
             );
         }
@@ -336,8 +336,8 @@ public static class TriageDumpParser
     private static string Describe(DumpKind kind) =>
         kind switch
         {
-            DumpKind.Full or DumpKind.BitmapFull => "complete memory",
-            DumpKind.Kernel or DumpKind.BitmapKernel => "kernel memory",
+            DumpKind.Full or DumpKind.BitmapFull => "a complete memory",
+            DumpKind.Kernel or DumpKind.BitmapKernel => "a kernel memory",
             _ => "an unrecognised kind of",
         };
 }
