@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace CyneTix.Core.Events;
 
 /// <summary>
@@ -7,7 +9,7 @@ namespace CyneTix.Core.Events;
 /// Deliberately a separate reader from the Setup channel, so that the two are not
 /// collapsed into one "update happened" signal in the report.
 /// </remarks>
-public static partial class WindowsUpdateEvents
+public static class WindowsUpdateEvents
 {
     /// <summary>The provider that owns both ids below.</summary>
     public const string Provider = "Microsoft-Windows-WindowsUpdateClient";
@@ -35,7 +37,7 @@ public static partial class WindowsUpdateEvents
 
         // Only the first KB number in the title is kept, for example "KB5034441", and it is
         // upper-cased.
-        var kb = KbNumber().Match(title);
+        var kb = KbNumber.Match(title);
 
         return new WindowsUpdateEvent(
             WhenUtc: e.TimeCreatedUtc,
@@ -61,17 +63,17 @@ public static partial class WindowsUpdateEvents
 
         // The store pattern has no IgnoreCase. It needs exactly twelve upper-case letters or
         // digits, then a dash and a non-space character.
-        if (StoreTitle().IsMatch(title))
+        if (StoreTitle.IsMatch(title))
             return UpdateKind.StoreApp;
 
         // Drivers before quality: the driver titles are the only ones carrying a driver
         // version as a bare dotted number, and testing this first keeps the order explicit.
-        if (DriverTitle().IsMatch(title))
+        if (DriverTitle.IsMatch(title))
             return UpdateKind.Driver;
 
         // A dated title ("2024-01 ... Update") or a named servicing family counts as quality, but
         // only after the store and driver tests have let it through.
-        if (QualityTitle().IsMatch(title))
+        if (QualityTitle.IsMatch(title))
             return UpdateKind.WindowsQuality;
 
         // Anything not recognised lands here, and CanAffectStability treats Other as able to
@@ -83,26 +85,22 @@ public static partial class WindowsUpdateEvents
     /// The word boundaries keep KB numbers that are part of a longer token out. Six to eight digits
     /// are accepted.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex KbNumberPattern = new(@"\bKB\d{6,8}\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-    private static System.Text.RegularExpressions.Regex KbNumber() => KbNumberPattern;
+    private static readonly Regex KbNumber = new(@"\bKB\d{6,8}\b", RegexOptions.IgnoreCase);
 
-    private static readonly System.Text.RegularExpressions.Regex StoreTitlePattern = new(@"^[0-9A-Z]{12}-\S");
-    private static System.Text.RegularExpressions.Regex StoreTitle() => StoreTitlePattern;
+    private static readonly Regex StoreTitle = new(@"^[0-9A-Z]{12}-\S");
 
     /// <summary>
     /// The date part is anchored to the start of the title. The other alternatives may appear
     /// anywhere in it.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex QualityTitlePattern = new(
+    private static readonly Regex QualityTitle = new(
         @"^\d{4}-\d{2} .*\bUpdate\b|Cumulative Update|Servicing Stack Update|\.NET Framework|Feature update to Windows|Security Update for Windows",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-    private static System.Text.RegularExpressions.Regex QualityTitle() => QualityTitlePattern;
+        RegexOptions.IgnoreCase);
 
     // Two distinct shapes: "<host> - <Category> - <version>" and a title that simply
     // names Driver, or Firmware, with "Update". A title with dash-separated segments but
     // no dotted version is kept out by the version anchor.
-    private static readonly System.Text.RegularExpressions.Regex DriverTitlePattern = new(
+    private static readonly Regex DriverTitle = new(
         @"^[^-]+ - [A-Za-z][^-]* - \d+(\.\d+)+\s*$|\b(Driver|Firmware)\b.*\bUpdate\b",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-    private static System.Text.RegularExpressions.Regex DriverTitle() => DriverTitlePattern;
+        RegexOptions.IgnoreCase);
 }
