@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// A dump file with the bug-check codes found in it.
+/// One System-log read: its name, the log source, its purpose as shown to the user, and the event
+/// IDs it reads.
 /// </summary>
-public sealed record DumpFileInfo(string FullPath, string FileName, string Created, IReadOnlyList<int> BugCheckCodes);
+public sealed record DumpFileInfo(string Name, string Source, string Purpose, IReadOnlyList<int> EventIds);
