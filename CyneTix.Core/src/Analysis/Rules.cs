@@ -97,9 +97,8 @@ public static class Rules
         }
 
         // A graphics stop code on any crash in the group, or a driver name that looks like a
-        // graphics driver, turns the finding into a Graphics one.
+        // graphics driver, turns the finding into a GraphicsDriver one.
         var graphics = IsGraphics(context, repeated);
-        var group = repeated;
         // "They all" only when the group is every unexpected shutdown.
         var who = repeated.Count() == context.Unexpected.Count ? "They all" : $"{repeated.Count()} of them";
         return new Finding(
@@ -110,7 +109,7 @@ public static class Rules
                 ? $"{who} point to the graphics driver."
                 : $"{who} point to one device driver.",
             TechSentence: $"{repeated.Key} attributed High on {Count(repeated.Count(), "crash")}. Update or roll back this driver.",
-            Evidence: group.SelectMany(i => i.Evidence).Take(12).ToList(),
+            Evidence: repeated.SelectMany(i => i.Evidence).Take(12).ToList(),
             IncidentsExplained: repeated.Count());
     }
 

@@ -32,7 +32,7 @@ public sealed record StabilityReport(
     /// Matches the reason text exactly, so a source that failed for any other reason never suggests
     /// elevation.
     /// </summary>
-    public bool ElevationWouldHelp => Sources.Any(s => s.State != SourceState.Collected && s.Reason == "Needs admin rights.");
+    public bool ElevationWouldHelp => Sources.Any(s => s.State != SourceState.Collected && s.Reason == Source.NeedsAdmin);
     public bool HasCrashFiles => Incidents.Any(i => i.Dump is not null);
 
     /// <summary>The subject of the tech email: one line, easy to triage from a mailbox.</summary>
